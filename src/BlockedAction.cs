@@ -1,0 +1,14 @@
+namespace MxSeek
+{
+    internal enum BlockedAction
+    {
+        /// <summary>
+        /// Listed first, so zero and default-initialized values mean Off.
+        /// </summary>
+        Off,
+        Kick,
+        Ban,
+        WarnThenKick,
+        WarnKickThenBan
+    }
+}
