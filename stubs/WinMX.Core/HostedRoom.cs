@@ -24,8 +24,9 @@ public sealed class HostedRoom(string name, string key, bool passwordRequired, i
     private protected override async Task ServeAsync(TcpClient client)
     {
         using TcpClient owned = client;
-        // Cancelled by a kick, so that this reader ends and closes the connection itself.
-        using CancellationTokenSource leave = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
+        // Cancelled by a kick, so that this reader ends and closes the connection itself. It is not
+        // disposed, so a kick that races the guest's own departure can still cancel it.
+        CancellationTokenSource leave = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
         WinMxChatCipher cipher = new();
         await PacketStream.ServerHandshakeAsync(client, cipher, stop.Token);
         PacketStream connection = new(client, cipher);
