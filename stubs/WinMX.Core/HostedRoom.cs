@@ -19,7 +19,7 @@ public sealed class HostedRoom(string name, string key, bool passwordRequired, i
     private readonly HashSet<string> banned = new(StringComparer.OrdinalIgnoreCase);
 
     public string AddressFor(IPAddress address) =>
-        $"{name}_{BinaryPrimitives.ReadUInt32LittleEndian(address.GetAddressBytes()):X8}{Port:X4}";
+        name + "_" + WpnRecipient.HandleOf(BinaryPrimitives.ReadUInt32LittleEndian(address.GetAddressBytes()), Port);
 
     private protected override async Task ServeAsync(TcpClient client)
     {

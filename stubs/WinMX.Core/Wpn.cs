@@ -9,7 +9,9 @@ namespace WinMX.Core;
 public sealed record WpnRecipient(string Name, uint PrimaryAddress, ushort PrimaryPort)
 {
     // Eight hex digits of the address, first octet lowest (127.0.0.1 is 0100007F), then four of the port.
-    public string Handle => $"{PrimaryAddress:X8}{PrimaryPort:X4}";
+    public string Handle => HandleOf(PrimaryAddress, PrimaryPort);
+
+    internal static string HandleOf(uint address, ushort port) => $"{address:X8}{port:X4}";
 
     internal byte[] Encode() => Encoding.Latin1.GetBytes($"{Handle}\0{Name}\0");
 
