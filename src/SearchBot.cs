@@ -387,11 +387,11 @@ static partial class SearchBot
 
             if (!CanModerateUser()) return;
             // The filename must match some blocked pattern, or First throws.
-            string blockedFilename = blocked.First(pattern => Matches(pattern, filename));
+            string blockedPattern = blocked.First(pattern => Matches(pattern, filename));
             // Strikes count per screen name, endpoint and pattern, so a different blocked pattern
             // starts again at zero.
             var identity = (ChatUsername.ScreenName(Clean(user.Name)).ToUpperInvariant(), user.PrimaryAddress, user.PrimaryPort,
-                blockedFilename.ToUpperInvariant());
+                blockedPattern.ToUpperInvariant());
             BlockedAction action = ActionForVisit(blockedAction,
                 strikes.GetValueOrDefault(identity));
             if (action == BlockedAction.WarnThenKick)
