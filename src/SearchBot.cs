@@ -318,14 +318,10 @@ static partial class SearchBot
                     if (key is not null)
                     {
                         // Sending the key again would repeat a "/login" the room has already
-                        // received.
-                        if (passwordRequested && key == password && string.IsNullOrWhiteSpace(Context.profile.LoginName))
-                        {
-                            // The password already sent was the login key.
-                        }
-                        else
-                        await session.SendTextAsync("/login " + (string.IsNullOrWhiteSpace(Context.profile.LoginName) ? key :
-                            Context.profile.LoginName + " " + key), token);
+                        // received, when the password already sent was the login key.
+                        if (!passwordRequested || key != password || !string.IsNullOrWhiteSpace(Context.profile.LoginName))
+                            await session.SendTextAsync("/login " + (string.IsNullOrWhiteSpace(Context.profile.LoginName) ? key :
+                                Context.profile.LoginName + " " + key), token);
                     }
                     if (!string.IsNullOrWhiteSpace(Context.profile.Greeting))
                         await session.SendTextAsync(Context.profile.Greeting, token);
