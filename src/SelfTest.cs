@@ -201,14 +201,14 @@ internal static class SelfTest
       throw new InvalidOperationException("Search included someone outside the room or omitted the room member.");
     return Task.FromResult(new[] { "demo.mp3" });
   }
-  private static async Task Expect(ChannelReader<RoomMessage> stream, string text, ushort type,
+  private static async Task Expect(ChannelReader<RoomMessage> reader, string text, ushort type,
     CancellationToken token)
   {
     // Messages that do not match are read and dropped, so each call consumes the channel up to its
     // match; a later call cannot see anything an earlier one skipped. A message matches on its
     // type plus the text appearing in either its body or its user's name.
     while (true) {
-      RoomMessage message = await stream.ReadAsync(token);
+      RoomMessage message = await reader.ReadAsync(token);
       if (message.Type == type && (message.Text.Contains(text, StringComparison.Ordinal) ||
         (message.User?.Name.Contains(text, StringComparison.Ordinal) ?? false))) break;
     }
